@@ -87,6 +87,9 @@ namespace DMSServerStarter
 			if (!jvmArgsStr.Contains("HeapDumpOnOutOfMemoryError")) {
 				jvmParams.Add("-XX:+HeapDumpOnOutOfMemoryError");
 			}
+			if (heapDumpJvmArgument != null) {
+				jvmParams.Add(heapDumpJvmArgument);
+			}
 
 			// Bei Out-of-Memory-Fehlern die JVM beenden
 			if (!jvmArgsStr.Contains("ExitOnOutOfMemoryError")) {
@@ -126,6 +129,7 @@ namespace DMSServerStarter
 			}
 
 			dmsServerProcess = new Process();
+			PrepareOutOfMemoryMonitoring(dmsServerProcess);
 
 			// Starten des DMS-Servers in neuem Prozess ausführen
 			dmsServerProcess.StartInfo.FileName = javaHome + "\\bin\\java.exe";
@@ -176,19 +180,9 @@ namespace DMSServerStarter
 			int exitCode = 1;
 			try
 			{
-				dmsServerProcess.Start();
-
-				// The redirected streams must be read continuously, otherwise the child can block
+				// The redirected streams are read continuously, otherwise the child can block
 				// once a pipe buffer fills.
-				outputRedirector.Writer = dmsServerProcess.StandardOutput;
-				errorRedirector.Writer = dmsServerProcess.StandardError;
-
-				do
-				{
-					dmsServerProcess.WaitForExit();
-				}
-				while (!dmsServerProcess.HasExited);
-				exitCode = dmsServerProcess.ExitCode;
+				exitCode = StartAndWaitForServer(dmsServerProcess);
 
 				// Cleared after exit so InitializeShutdown and AboardServer treat the server as
 				// stopped.
@@ -342,7 +336,11 @@ namespace DMSServerStarter
 						}
 						else
 						{
-							if (exitCode == 100)
+							if (outOfMemoryExit)
+							{
+								keepOnRunning = RestartAfterOutOfMemory(lockObject, () => stopping);
+							}
+							else if (exitCode == 100)
 							{
 								this.debugLog("Der DMSServer wurde für einen Neustart gestoppt");
 								this.windowsLog("Der DMSServer wurde für einen Neustart gestoppt", EventLogEntryType.Information);
@@ -446,9 +444,9 @@ namespace DMSServerStarter
 				}
 			}
 			
-			// PipeStreamReader-Threads stoppen
-			outputRedirector.StopThread();
-			errorRedirector.StopThread();
+			// Logdateien der Java-Ausgabe schließen
+			outputRedirector.Close();
+			errorRedirector.Close();
 			
 			callback(exitCode);
 		}

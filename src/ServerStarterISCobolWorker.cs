@@ -114,6 +114,10 @@ namespace DMSServerStarter
             {
                 jvmArgsList.Add("-XX:+HeapDumpOnOutOfMemoryError");
             }
+            if (heapDumpJvmArgument != null)
+            {
+                jvmArgsList.Add(heapDumpJvmArgument);
+            }
             if (!jvmArgStr.Contains("ExitOnOutOfMemoryError"))
             {
                 jvmArgsList.Add("-XX:+ExitOnOutOfMemoryError");
@@ -148,6 +152,7 @@ namespace DMSServerStarter
             String kfz3000DocRootPath = rendarenRoot + "\\product\\kfz3000";
 
             dmsServerProcess = new Process();
+            PrepareOutOfMemoryMonitoring(dmsServerProcess);
 
             dmsServerProcess.StartInfo.FileName = javaHome + "\\bin\\java.exe";
             dmsServerProcess.StartInfo.UseShellExecute = false;
@@ -174,8 +179,8 @@ namespace DMSServerStarter
                               javaHome + "\\bin\\;" +
                               kfz3000DocRootPath + "\\bin\\";
 
-            // Both streams are handed to the redirectors, which keep them drained while the
-            // process runs.
+            // StartAndWaitForServer drains both streams into the redirectors while the process
+            // runs.
             dmsServerProcess.StartInfo.RedirectStandardOutput = true;
             dmsServerProcess.StartInfo.RedirectStandardError = true;
 
@@ -203,15 +208,7 @@ namespace DMSServerStarter
 
             try
             {
-                dmsServerProcess.Start();
-                outputRedirector.Writer = dmsServerProcess.StandardOutput;
-                errorRedirector.Writer = dmsServerProcess.StandardError;
-                do
-                {
-                    dmsServerProcess.WaitForExit();
-                } while (!dmsServerProcess.HasExited);
-
-                exitCode = dmsServerProcess.ExitCode;
+                exitCode = StartAndWaitForServer(dmsServerProcess);
 
                 // Cleared so InitializeShutdown and AboardServer treat the server as not running
                 // between restarts.
@@ -378,6 +375,10 @@ namespace DMSServerStarter
                         {
                             repeat = false;
                         }
+                        else if (outOfMemoryExit)
+                        {
+                            repeat = RestartAfterOutOfMemory(lockObject, () => stopping);
+                        }
                         else if (exitCode == 100)
                         {
                             debugLog("Der DMSServer wurde für einen Neustart gestoppt");
@@ -458,10 +459,10 @@ namespace DMSServerStarter
             }
 
             // Die Redirector beenden
-            outputRedirector.StopThread();
-            // The redirectors are stopped before the callback, because the callback can stop the
+            outputRedirector.Close();
+            // The redirectors are closed before the callback, because the callback can stop the
             // whole service.
-            errorRedirector.StopThread();
+            errorRedirector.Close();
 
             // Den Callback aufrufen, dass wir fertig sind.
             callback(exitCode);

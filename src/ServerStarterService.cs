@@ -8,12 +8,6 @@ using Microsoft.Win32;
 
 namespace DMSServerStarter {
 
-  /// <summary>
-  /// Handed to the workers so they can write to the event log and the debug log.
-  /// </summary>
-  public delegate void Log(string msg,EventLogEntryType type);
-  public delegate void DebugLog(string msg);
-
 	/// <summary>
 	/// Das ist der Starter-Service
 	/// </summary>
@@ -87,7 +81,8 @@ namespace DMSServerStarter {
         
 	
 			/// <summary>
-			/// Any exception, including an empty or missing path, yields false.
+			/// Any exception, including an empty or missing path, yields false; where the platform has
+			/// no ACLs (Mono on Linux), the folder must exist.
 			/// </summary>
 			private bool CheckFolderIsWriteable(string folderPath)
 			{
@@ -96,6 +91,11 @@ namespace DMSServerStarter {
 				{
 					DirectorySecurity access = Directory.GetAccessControl(folderPath);
 					return true;
+				}
+				catch (PlatformNotSupportedException)
+				{
+					// Mono on Linux has no ACLs: the folder's existence answers
+					return Directory.Exists(folderPath);
 				}
 				catch (Exception ex)
 				{

@@ -143,7 +143,15 @@ namespace DMSServerStarter.Tests
             Stopwatch watch = Stopwatch.StartNew();
             while (watch.Elapsed < TimeSpan.FromSeconds(60))
             {
-                string found = find();
+                string found = null;
+                try
+                {
+                    found = find();
+                }
+                catch (Exception)
+                {
+                    // Mono's local event log fails on an entry that is still being written: read again.
+                }
                 if (found != null)
                 {
                     return found;
@@ -153,12 +161,19 @@ namespace DMSServerStarter.Tests
             throw new TimeoutException("Nicht gefunden: " + fragment + "\n" + seen());
         }
 
-        /// <summary>Stops a service that is still running, so that no server outlives its test.</summary>
+        /// <summary>Stops a service that is still running, so that no server outlives its test, and removes the folder with its heap dumps.</summary>
         public void Dispose()
         {
             if (Service != null)
             {
                 Service.Stop();
+            }
+            try
+            {
+                Directory.Delete(Root, true);
+            }
+            catch (IOException)
+            {
             }
         }
     }

@@ -16,9 +16,10 @@ namespace DMSServerStarter {
 class KonsolenTest
   {
     public  static void EntpackTest () {
-      ZipStorer z = ZipStorer.Open ("c:\\tmp\\test.zip", FileAccess.Read);
-      foreach (ZipStorer.ZipFileEntry e in z.ReadCentralDir ()) {
-        z.ExtractFile (e, "c:\\tmp\\unpack\\"+e.FilenameInZip);
+      using (ZipStorer z = ZipStorer.Open ("c:\\tmp\\test.zip", FileAccess.Read)) {
+        foreach (ZipStorer.ZipFileEntry e in z.ReadCentralDir ()) {
+          z.ExtractFile (e, "c:\\tmp\\unpack\\"+e.FilenameInZip);
+        }
       }
     }
     
@@ -49,12 +50,13 @@ class KonsolenTest
     
     	int retval=DefaultValue;
 			try {
-					RegistryKey rk = Registry.LocalMachine.OpenSubKey("Software\\ObdaLor\\DmsServer",false);
+					using (RegistryKey rk = Registry.LocalMachine.OpenSubKey("Software\\ObdaLor\\DmsServer",false)) {
 					RegistryValueKind kind=rk.GetValueKind(ValueName);          
 					if (kind==RegistryValueKind.DWord) {
 						retval = Convert.ToInt32(rk.GetValue(ValueName, DefaultValue));
 					}
 					rk.Close();
+					}
 				} catch(Exception err) {
           System.Console.Out.WriteLine(err.Message);
 				}

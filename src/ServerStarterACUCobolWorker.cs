@@ -126,9 +126,15 @@ namespace DMSServerStarter
 			if (softwareKey != null)
 			{
 				kfz3000BasePath = (string)softwareKey.GetValue("Path");
+				softwareKey.Close();
 			}
 
-			dmsServerProcess = new Process();
+			lock (lockObject)
+			{
+				// A stop requested during the update starts no server; DoWork then ends the loop.
+				if (stopping) return 0;
+				dmsServerProcess = new Process();
+			}
 			PrepareOutOfMemoryMonitoring(dmsServerProcess);
 
 			// Starten des DMS-Servers in neuem Prozess ausführen
@@ -186,6 +192,7 @@ namespace DMSServerStarter
 
 				// Cleared after exit so InitializeShutdown and AboardServer treat the server as
 				// stopped.
+				dmsServerProcess.Dispose();
 				dmsServerProcess = null;
 			}
 			catch (Exception e)
@@ -294,16 +301,24 @@ namespace DMSServerStarter
 
 		/// <summary>
 		/// Ends the process without the socket handshake; a no-op once StartServer has cleared the
-		/// reference.
+		/// reference. A local copy is used, because the worker thread clears the field.
 		/// </summary>
 		public void AboardServer()
 		{
 			// Wenn der dmsServerProcess null ist, dann ist der DMSServer bereits gestoppt
-			if (dmsServerProcess != null)
+			Process process = dmsServerProcess;
+			if (process != null)
 			{
 				this.debugLog("Töte den DMSServer-Prozess");
 
-				dmsServerProcess.Kill();
+				try
+				{
+					process.Kill();
+				}
+				catch (InvalidOperationException)
+				{
+					// not started, already exited or disposed
+				}
 			}
 		}
 
@@ -318,14 +333,14 @@ namespace DMSServerStarter
 
 			while (keepOnRunning)
 			{
-				// Core-Handler ggf. auffrischen
-				Update();
-
-				// Blocks until the Java process exits.
-				exitCode = this.StartServer();
-
 				try
 				{
+					// Core-Handler ggf. auffrischen
+					Update();
+
+					// Blocks until the Java process exits.
+					exitCode = this.StartServer();
+
 					// Holding the lock while deciding means a shutdown request either comes before
 					// this check or wakes the wait below.
 					lock (lockObject)
@@ -439,6 +454,8 @@ namespace DMSServerStarter
 				{
 					this.debugLog("Der Thread zum Start des DMSServers wurde unterbrochen: " + e.Message);
 
+					// Otherwise the abort would be thrown again at the end of this catch.
+					Thread.ResetAbort();
 					exitCode = 0;
 					break;
 				}

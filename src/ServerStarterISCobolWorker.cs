@@ -151,7 +151,15 @@ namespace DMSServerStarter
         {
             String kfz3000DocRootPath = rendarenRoot + "\\product\\kfz3000";
 
-            dmsServerProcess = new Process();
+            lock(lockObject)
+            {
+                // A stop requested during the update starts no server; DoWork then ends the loop.
+                if (stopping)
+                {
+                    return 0;
+                }
+                dmsServerProcess = new Process();
+            }
             PrepareOutOfMemoryMonitoring(dmsServerProcess);
 
             dmsServerProcess.StartInfo.FileName = javaHome + "\\bin\\java.exe";
@@ -212,6 +220,7 @@ namespace DMSServerStarter
 
                 // Cleared so InitializeShutdown and AboardServer treat the server as not running
                 // between restarts.
+                dmsServerProcess.Dispose();
                 dmsServerProcess = null;
             }
             catch (Exception e)
@@ -335,10 +344,16 @@ namespace DMSServerStarter
 		/// </summary>
 		public void AboardServer()
 		{
-			if(dmsServerProcess != null)
+			// A local copy, because the worker thread clears the field when the server has exited.
+			Process process = dmsServerProcess;
+			if(process != null)
             {
                 debugLog("Töte den DMSServer-Prozess");
-				dmsServerProcess.Kill();
+				try
+				{
+					process.Kill();
+				}
+				catch(InvalidOperationException) {} // not started, already exited or disposed
             }
 		}
         
@@ -360,13 +375,13 @@ namespace DMSServerStarter
 
             while (repeat)
             {
-                // Update immer vor dem Start ausfuehren, bevor ein potentiell neues Startscript geladen wird
-                Update();
-
-                exitCode = StartServer();
-
                 try
                 {
+                    // Update immer vor dem Start ausfuehren, bevor ein potentiell neues Startscript geladen wird
+                    Update();
+
+                    exitCode = StartServer();
+
                     lock(lockObject)
                     {
                         // Checked first, so any exit code after a shutdown request ends the loop
@@ -452,7 +467,9 @@ namespace DMSServerStarter
                 catch (ThreadAbortException exc)
                 {
                     debugLog("Der Thread zum Start des DMSServers wurde unterbrochen: " + exc.Message);
-                    // An aborted thread reports exit code 0, so the service logs a normal end.
+                    // Without ResetAbort the exception would be thrown again at the end of this
+                    // catch. An aborted thread reports exit code 0, so the service logs a normal end.
+                    Thread.ResetAbort();
                     exitCode = 0;
                     break;
                 }

@@ -48,7 +48,8 @@ namespace DMSServerStarter {
 		}
 		
         /// <summary>
-        /// debugOut exists only when bit 1 of the debug flags is set, and only then is it used.
+        /// debugOut exists only when bit 1 of the debug flags is set and BasePath exists, and only
+        /// then is it used.
         /// </summary>
         private void DebugLog(string msg) {
           if (debug) {
@@ -150,6 +151,7 @@ namespace DMSServerStarter {
         if (fisRootPath == null || "".Equals(fisRootPath))
         {
           eventLog.WriteEntry("Die Angaben in der Registry waren unvollständig",EventLogEntryType.Error);
+          rk.Close();
           Stop();
           return;
         }
@@ -190,7 +192,8 @@ namespace DMSServerStarter {
         debugFlags = Convert.ToInt32(rk.GetValue("debug",0));
 			  rk.Close();
 			}
-      debug = (debugFlags&1) == 1;
+      // Without its folder there is no debug log; the check of the base path below reports that.
+      debug = (debugFlags&1) == 1 && Directory.Exists(basePath);
       javaDebug = (debugFlags&2) == 2;
 
 			
@@ -354,6 +357,10 @@ namespace DMSServerStarter {
 				if(components != null)
 				{
 					components.Dispose();
+				}
+				if(debugOut != null)
+				{
+					debugOut.Close();
 				}
 			}
 			base.Dispose( disposing );

@@ -326,9 +326,18 @@ namespace DMSServerStarter
             {
                 // Zeiger auf das Basis-Verzeichnis der KFZ3000Plus-Installation
                 kfz3000BasePath = (string)subKey.GetValue("Path");
+                subKey.Close();
             }
 
-            dmsServerProcess = new Process();
+            lock (lockObject)
+            {
+                // A stop requested during the update starts no server; DoWork then ends the loop.
+                if (stopping)
+                {
+                    return 0;
+                }
+                dmsServerProcess = new Process();
+            }
             dmsServerProcess.StartInfo.FileName = javaHome + "\\bin\\java.exe";
             dmsServerProcess.StartInfo.UseShellExecute = false;
             // GetStartCmd is built fresh for each start, so changes in lib made by an update are
@@ -397,6 +406,7 @@ namespace DMSServerStarter
                 // Clearing the field tells InitializeShutdown and AboardServer that no process is
                 // running. After a caught exception the field stays set, so exit 1 goes back to
                 // DoWork.
+                dmsServerProcess.Dispose();
                 dmsServerProcess = null;
             }
             catch (Exception ex)
@@ -508,10 +518,19 @@ namespace DMSServerStarter
 
         public void AboardServer()
         {
-            if (dmsServerProcess != null)
+            // A local copy, because the worker thread clears the field when the server has exited.
+            Process process = dmsServerProcess;
+            if (process != null)
             {
                 debugLog("Töte den DMSServer-Prozess");
-                dmsServerProcess.Kill();
+                try
+                {
+                    process.Kill();
+                }
+                catch (InvalidOperationException)
+                {
+                    // not started, already exited or disposed
+                }
             }
         }
 
@@ -530,12 +549,12 @@ namespace DMSServerStarter
             int consecutiveErrorMaxWaiting = 10;
             while (running)
             {
-                // Updates are installed before every start, not only the first, so archives left
-                // while the server runs are applied on its next restart.
-                Update();
-                exit = StartServer();
                 try
                 {
+                    // Updates are installed before every start, not only the first, so archives left
+                    // while the server runs are applied on its next restart.
+                    Update();
+                    exit = StartServer();
                     // The exit code is checked under the lock so a shutdown requested while the
                     // process was ending is seen here and the server is not restarted.
                     lock (lockObject)
@@ -631,6 +650,8 @@ namespace DMSServerStarter
                 catch (ThreadAbortException e)
                 {
                     debugLog("Der Thread zum Start des DMSServers wurde unterbrochen: " + e.Message);
+                    // Otherwise the abort would be thrown again at the end of this catch.
+                    Thread.ResetAbort();
                     exit = 0;
                     break;
                 }

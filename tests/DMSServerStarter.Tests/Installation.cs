@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using DMSServerStarter;
 using Microsoft.Win32;
@@ -74,6 +75,19 @@ namespace DMSServerStarter.Tests
             SetValues(IsCobolKey + "\\DMSServer", namesAndValues);
         }
 
+        /// <summary>The IS-COBOL key (BasePath from Root) or the ACU key with BasePath, and the values given.</summary>
+        internal void Configure(bool isCobol, params object[] namesAndValues)
+        {
+            if (isCobol)
+            {
+                SetIsCobolValues(namesAndValues);
+            }
+            else
+            {
+                SetValues(AcuKey, new object[] { "BasePath", BasePath }.Concat(namesAndValues).ToArray());
+            }
+        }
+
         /// <summary>One line per start of the stand-in server: an exit code or "oom".</summary>
         internal void Orders(params string[] orders)
         {
@@ -138,7 +152,14 @@ namespace DMSServerStarter.Tests
             return WaitFor(() => File.Exists(Base("stdout.txt")) ? Read("stdout.txt").Split('\n').FirstOrDefault(line => line.Contains(fragment)) : null, fragment, () => Read("stdout.txt"));
         }
 
-        private static string WaitFor(Func<string> find, string fragment, Func<string> seen)
+        /// <summary>A private field of the service, such as its worker thread, or of its worker.</summary>
+        internal object Field(string name, bool ofWorker = false)
+        {
+            object owner = ofWorker ? Field("serverStarterThreadWorker") : Service;
+            return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        internal static string WaitFor(Func<string> find, string fragment, Func<string> seen)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (watch.Elapsed < TimeSpan.FromSeconds(60))

@@ -6,6 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.ServiceProcess;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using Microsoft.Win32;
@@ -35,6 +37,49 @@ namespace DMSServerStarter.Tests
                 Assert.Contains("JVM=[-Xmx1024m, ", dms.Read("stdout.txt"));
                 Assert.Equal("voriger Lauf", dms.Read("stdout.txt.0"));
                 Assert.Equal(new[] { "Der Debugmodus wurde aktiviert", "Der DMSServer wird gestartet...", "Der DMSServer wurde normal beendet. Der Dienst wird nun gestoppt." }, dms.Messages());
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Service_StopDuringTheUpdateStartsNoServer(bool isCobol)
+        {
+            using (Installation dms = new Installation(isCobol ? "fis/product/dmsserver" : "base"))
+            {
+                dms.Configure(isCobol);
+                // A named pipe as the archive holds the worker in Update until its writer, a shell, ends.
+                Process.Start("/usr/bin/mkfifo", dms.Base("coreupdate.zip")).WaitForExit();
+                Process writer = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"exec 3>$0; read line\" " + dms.Base("coreupdate.zip")) { UseShellExecute = false, RedirectStandardInput = true });
+
+                dms.Start();
+                Task stop = Task.Run(() => dms.Service.Stop());
+                Installation.WaitFor(() => (bool)dms.Field("stopping", true) ? "" : null, "stopping", () => "");
+                writer.StandardInput.Close();
+
+                Assert.True(stop.Wait(20000));
+                Assert.DoesNotContain("Der DMSServer wird gestartet...", dms.Messages());
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Service_WorkerAbortedWhileTheServerRunsStillReportsItsEnd(bool isCobol)
+        {
+            using (Installation dms = new Installation(isCobol ? "fis/product/dmsserver" : "base"))
+            {
+                dms.Configure(isCobol);
+                dms.Start();
+                dms.WaitForOutput(Listening);
+                Thread worker = (Thread)dms.Field("serverStarterThread");
+
+                // ShutdownSystem's last resort, here while the worker waits for the server.
+                worker.Abort();
+                Assert.True(worker.Join(10000));
+                ((IServerStarterWorker)dms.Field("serverStarterThreadWorker")).AboardServer();
+
+                Assert.Equal("Der DMSServer wurde normal beendet. Der Dienst wird nun gestoppt.", dms.Messages().Last());
             }
         }
 
@@ -266,14 +311,7 @@ namespace DMSServerStarter.Tests
         {
             using (Installation dms = new Installation(isCobol ? "fis/product/dmsserver" : "base"))
             {
-                if (isCobol)
-                {
-                    dms.SetIsCobolValues("JVMArgs", new[] { "-Xmx64m" });
-                }
-                else
-                {
-                    dms.SetValues(Installation.AcuKey, "BasePath", dms.BasePath, "JVMArgs", new[] { "-Xmx64m" });
-                }
+                dms.Configure(isCobol, "JVMArgs", new[] { "-Xmx64m" });
                 dms.Orders("oom");
                 Directory.CreateDirectory(dms.Base("diagnostics/oom"));
                 File.WriteAllText(dms.Base("diagnostics/oom/dmsserver-oom-alt.hprof"), "");

@@ -9,7 +9,7 @@ namespace DMSServerStarter
 	public interface IServerStarterWorker
 	{
 		bool InitializeShutdown();
-		void AboardServer();
+		void AbortServer();
 		void DoWork();
 	}
 }

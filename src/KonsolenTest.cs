@@ -117,13 +117,13 @@ class KonsolenTest
       // If shutdown cannot be started, the server is aborted and the thread is not joined.
       if (!serverStarterThreadWorker.InitializeShutdown()) {
         System.Console.WriteLine("Der DMSServer konnte nicht normal herunter gefahren werden");
-        serverStarterThreadWorker.AboardServer();
+        serverStarterThreadWorker.AbortServer();
         return;
       }
       // Same 30-second limit as ShutdownSystem.
       if (!serverStarterThread.Join(30000)) {
         System.Console.WriteLine("Der Shutdown-Prozess wurde nach 30 Sekunden nicht erfolgreich durchgeführt");
-        serverStarterThreadWorker.AboardServer();
+        serverStarterThreadWorker.AbortServer();
       }
     }	
 

@@ -12,7 +12,7 @@ namespace DMSServerStarter
 {
 	/// <summary>
 	/// Runs the Java server in a restart loop on its own thread; InitializeShutdown and
-	/// AboardServer are called from other threads, so stopping and the wait on lockObject
+	/// AbortServer are called from other threads, so stopping and the wait on lockObject
 	/// coordinate the two.
 	/// </summary>
 	class ServerStarterACUCobolWorker : AbstractServerStarterWorker, IServerStarterWorker
@@ -190,7 +190,7 @@ namespace DMSServerStarter
 				// once a pipe buffer fills.
 				exitCode = StartAndWaitForServer(dmsServerProcess);
 
-				// Cleared after exit so InitializeShutdown and AboardServer treat the server as
+				// Cleared after exit so InitializeShutdown and AbortServer treat the server as
 				// stopped.
 				dmsServerProcess.Dispose();
 				dmsServerProcess = null;
@@ -303,7 +303,7 @@ namespace DMSServerStarter
 		/// Ends the process without the socket handshake; a no-op once StartServer has cleared the
 		/// reference. A local copy is used, because the worker thread clears the field.
 		/// </summary>
-		public void AboardServer()
+		public void AbortServer()
 		{
 			// Wenn der dmsServerProcess null ist, dann ist der DMSServer bereits gestoppt
 			Process process = dmsServerProcess;

@@ -218,7 +218,7 @@ namespace DMSServerStarter
             {
                 exitCode = StartAndWaitForServer(dmsServerProcess);
 
-                // Cleared so InitializeShutdown and AboardServer treat the server as not running
+                // Cleared so InitializeShutdown and AbortServer treat the server as not running
                 // between restarts.
                 dmsServerProcess.Dispose();
                 dmsServerProcess = null;
@@ -342,7 +342,7 @@ namespace DMSServerStarter
 		/// <summary>
 		/// Killt den DMSServer hart.
 		/// </summary>
-		public void AboardServer()
+		public void AbortServer()
 		{
 			// A local copy, because the worker thread clears the field when the server has exited.
 			Process process = dmsServerProcess;

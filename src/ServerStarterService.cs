@@ -301,7 +301,7 @@ namespace DMSServerStarter {
         {
           DebugLog("Der Shutdown konnte nicht durchgeführt werden. Kille den Prozess");
           eventLog.WriteEntry("Der DMSServer konnte nicht normal herunter gefahren werden",EventLogEntryType.Error);
-          serverStarterThreadWorker.AboardServer();
+          serverStarterThreadWorker.AbortServer();
         }
 
 			//Warte bis der Job beendet wurde
@@ -312,7 +312,7 @@ namespace DMSServerStarter {
         {
           DebugLog("Der Thread wurde nach 30 Sekunden nicht beendet. Kille den Prozess und breche den Thread ab.");
           eventLog.WriteEntry("Der Shutdown-Prozess wurde nach 30 Sekunden nicht erfolgreich durchgeführt",EventLogEntryType.Error);
-          serverStarterThreadWorker.AboardServer();
+          serverStarterThreadWorker.AbortServer();
           try {
             serverStarterThread.Abort();
           }

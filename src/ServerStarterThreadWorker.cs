@@ -403,7 +403,7 @@ namespace DMSServerStarter
                 } while (!dmsServerProcess.HasExited);
 
                 exit = dmsServerProcess.ExitCode;
-                // Clearing the field tells InitializeShutdown and AboardServer that no process is
+                // Clearing the field tells InitializeShutdown and AbortServer that no process is
                 // running. After a caught exception the field stays set, so exit 1 goes back to
                 // DoWork.
                 dmsServerProcess.Dispose();
@@ -497,7 +497,7 @@ namespace DMSServerStarter
             catch (Exception)
             {
                 // Any socket or protocol error returns false instead of throwing; the caller
-                // decides what to do next, for example calling AboardServer.
+                // decides what to do next, for example calling AbortServer.
                 return false;
             }
             finally
@@ -516,7 +516,7 @@ namespace DMSServerStarter
             }
         }
 
-        public void AboardServer()
+        public void AbortServer()
         {
             // A local copy, because the worker thread clears the field when the server has exited.
             Process process = dmsServerProcess;

@@ -77,7 +77,7 @@ namespace DMSServerStarter.Tests
                 // ShutdownSystem's last resort, here while the worker waits for the server.
                 worker.Abort();
                 Assert.True(worker.Join(10000));
-                ((IServerStarterWorker)dms.Field("serverStarterThreadWorker")).AboardServer();
+                ((IServerStarterWorker)dms.Field("serverStarterThreadWorker")).AbortServer();
 
                 Assert.Equal("Der DMSServer wurde normal beendet. Der Dienst wird nun gestoppt.", dms.Messages().Last());
             }

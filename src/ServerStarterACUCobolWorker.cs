@@ -376,7 +376,7 @@ namespace DMSServerStarter
 								// ExitCode 99 wird vom DMSServer benutzt, wenn eine unbekannte
 								// Ausnahme abgefangen wird, die der DMSServer nicht verarbeiten kann.
 
-								int waitSeconds = 0;
+								int waitMilliseconds = 0;
 								bool reTry = false;
 
 								if (counter == 0)
@@ -386,9 +386,8 @@ namespace DMSServerStarter
 									keepOnRunning = true;
 									reTry = true;
 
-									// Milliseconds despite the name: 5 seconds before the first
-									// retry.
-									waitSeconds = 5 * 1000;
+									// 5 seconds before the first retry.
+									waitMilliseconds = 5 * 1000;
 								}
 								else if (counter < maxTries)
 								{
@@ -400,7 +399,7 @@ namespace DMSServerStarter
 									// Grows linearly: after the second crash 1 minute, after the
 									// third 2, up to 9 minutes; the eleventh crash in a row ends
 									// the loop.
-									waitSeconds = 60 * 1000 * counter;
+									waitMilliseconds = 60 * 1000 * counter;
 								}
 								else
 								{
@@ -414,7 +413,7 @@ namespace DMSServerStarter
 								{
 									// Wait releases the lock so InitializeShutdown can set
 									// stopping and pulse, cutting the delay short.
-									Monitor.Wait(lockObject, waitSeconds);
+									Monitor.Wait(lockObject, waitMilliseconds);
 
 									if (!stopping)
 									{

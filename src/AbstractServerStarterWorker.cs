@@ -96,7 +96,7 @@ namespace DMSServerStarter {
                 }
             }
 
-            process.StartInfo.EnvironmentVariables["DMSSERVER_OOM_REPORT_DIR"] = oomRecovery.ReportDirectory;
+            process.StartInfo.EnvironmentVariables[OutOfMemoryRecovery.ReportDirectoryEnvironment] = oomRecovery.ReportDirectory;
             if (oomRestartPending) {
                 process.StartInfo.EnvironmentVariables["DMSSERVER_RESTART_REASON"] = "OutOfMemoryError";
             } else {
@@ -182,7 +182,7 @@ namespace DMSServerStarter {
             // Monitor.Wait requires the caller to hold shutdownMonitor. It releases the lock
             // during the 60-second wait and returns early when the monitor is pulsed, so a stop
             // request is seen before a restart.
-            Monitor.Wait(shutdownMonitor, 60000);
+            Monitor.Wait(shutdownMonitor, OutOfMemoryRecovery.RestartDelayMilliseconds);
 
             // Only a restart that actually happens marks the next start with the OutOfMemoryError
             // reason.

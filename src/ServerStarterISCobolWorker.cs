@@ -225,9 +225,9 @@ namespace DMSServerStarter
             }
             catch (Exception e)
             {
-                debugLog("Fehler beim Ausführen des Prozesses (" + e.GetType()?.ToString() + "): " + e.Message);
+                debugLog("Fehler beim Ausführen des Prozesses (" + e.GetType() + "): " + e.Message);
                 debugLog("Stacktrace des Fehlers: " + e.StackTrace);
-                windowsLog("Fehler beim Ausführen des Prozesses (" + e.GetType()?.ToString() + "): " + e.Message,EventLogEntryType.Error);
+                windowsLog("Fehler beim Ausführen des Prozesses (" + e.GetType() + "): " + e.Message,EventLogEntryType.Error);
                 windowsLog("Stacktrace des Fehlers: " + e.StackTrace,EventLogEntryType.Error);
             }
             return exitCode;

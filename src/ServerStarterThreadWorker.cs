@@ -177,14 +177,14 @@ namespace DMSServerStarter
                 if (javaUpdate.Exists)
                 {
                     debugLog("Java-Update wird eingespielt");
-                    DirectoryInfo jrtmp = new DirectoryInfo(javaHome);
-                    if (jrtmp.Exists)
+                    DirectoryInfo javaDir = new DirectoryInfo(javaHome);
+                    if (javaDir.Exists)
                     {
                         // The Java home is wiped before unpacking; if unpacking then fails,
                         // java.exe may be missing and StartServer will return 1.
-                        jrtmp.Delete(true);
+                        javaDir.Delete(true);
                     }
-                    jrtmp.Create();
+                    javaDir.Create();
                     Unzip(javaUpdate.FullName, javaHome);
                     javaUpdate.Delete();
                 }
@@ -270,12 +270,12 @@ namespace DMSServerStarter
             // The quotes enclose the whole -D argument because the paths may contain spaces; the
             // KFZ3000 directory is added to the native library path when the registry value
             // exists.
-            string myline = "\"-Djava.library.path=" + basePath + "\\lib";
+            string javaLibraryPath = "\"-Djava.library.path=" + basePath + "\\lib";
             if (kfz3000BasePath != null)
             {
-                myline = myline + ";" + kfz3000BasePath;
+                javaLibraryPath = javaLibraryPath + ";" + kfz3000BasePath;
             }
-            args.Add(myline + "\"");
+            args.Add(javaLibraryPath + "\"");
             if (javaDebug)
             {
                 if (!userArgs.Contains("-Xdebug"))
